@@ -4,6 +4,7 @@ namespace Syvilor.WebDocuScan.InteropScanner.Services
     using System.Globalization;
     using System.Linq;
     using System.Xml;
+    using CoreScanner;
     using Interfaces;
     using Objects;
 
@@ -16,6 +17,20 @@ namespace Syvilor.WebDocuScan.InteropScanner.Services
         public event Action<ScannerEvent> OnScannerEvent;
         public event Action<ICapturedImage> OnViewfinderImageDataReceived;
         public event Action<byte[]> OnImageCaptured;
+
+        /// <summary>
+        /// Wires the driver's events of the connected adapter to the handler methods.
+        /// </summary>
+        public ScannerEventHandlerService(CoreScannerAdapter scannerAdapter)
+        {
+            _scannerAdapter = scannerAdapter;
+            var scanner = scannerAdapter.Scanner;
+            scanner.ImageEvent += new _ICoreScannerEvents_ImageEventEventHandler(OnImageEvent);
+            scanner.VideoEvent += new _ICoreScannerEvents_VideoEventEventHandler(OnVideoEvent);
+            scanner.PNPEvent += new _ICoreScannerEvents_PNPEventEventHandler(OnPnPEvent);
+            scanner.ScannerNotificationEvent += new _ICoreScannerEvents_ScannerNotificationEventEventHandler(OnScannerNotificationEvent);
+            scanner.BarcodeEvent += new _ICoreScannerEvents_BarcodeEventEventHandler(OnBarcodeEvent);
+        }
 
         #region IScannerEventHandler Members
 
