@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -68,14 +69,14 @@ namespace Syvilor.WebDocuScan.Tests
         {
             var folder = TestMachine.Scanners(1);
             var service = Connected();
-            var changes = new BlockingQueue();
+            var changes = new BlockingCollection<string>();
             service.OnScannerConnected += id => changes.Add("attached " + id);
             service.OnScannerDisconnected += id => changes.Add("detached " + id);
 
             TestMachine.AddScanner(folder, 5);
-            Assert.Equal("attached 5", changes.Take());
+            Assert.Equal("attached 5", TestMachine.Take(changes));
             File.Delete(Path.Combine(folder, "1.png"));
-            Assert.Equal("detached 1", changes.Take());
+            Assert.Equal("detached 1", TestMachine.Take(changes));
             Assert.Equal(new List<int> { 5 }, service.GetScannerList());
         }
 
@@ -98,26 +99,22 @@ namespace Syvilor.WebDocuScan.Tests
         }
 
         [Fact]
-        public void HoldsOneCaptureAtATimeUntilItsImageOrADetach()
+        public void HoldsOneCaptureAtATimeUntilADetachOrItsImage()
         {
             var folder = TestMachine.Scanners(1, 2);
             var service = Connected();
-            var detached = new BlockingQueue();
-            service.OnScannerDisconnected += id => detached.Add("detached " + id);
 
             service.CaptureImage("first", 1, ImgFormat.PNG, false);
             Assert.True(Started(() => service.CaptureImage("first", 1, ImgFormat.PNG, false)).Join(2000));
             var second = Started(() => service.CaptureImage("second", 2, ImgFormat.PNG, false));
             Assert.False(second.Join(500));
-            service.PullTrigger(1);
-            Assert.True(second.Join(2000));
+            File.Delete(Path.Combine(folder, "1.png"));
+            Assert.True(second.Join(10000));
 
-            var third = Started(() => service.CaptureImage("third", 1, ImgFormat.PNG, false));
+            var third = Started(() => service.CaptureImage("third", 2, ImgFormat.PNG, false));
             Assert.False(third.Join(500));
-            File.Delete(Path.Combine(folder, "2.png"));
-            Assert.Equal("detached 2", detached.Take());
+            service.PullTrigger(2);
             Assert.True(third.Join(2000));
-            service.PullTrigger(1);
         }
 
         [Fact]
@@ -155,21 +152,6 @@ namespace Syvilor.WebDocuScan.Tests
             Assert.Equal(string.Empty, signedWord.Descr);
             Assert.Equal("-1", signedWord.ToString(65535));
             Assert.Equal("255", new ParamDefs(new[] { "Length", "3", "PCT_CODELEN", "PVT_BYTE", "0", "255" }).ToString(255));
-        }
-
-        /// <summary>Waits up to ten seconds for each item that another thread adds.</summary>
-        private class BlockingQueue
-        {
-            private readonly System.Collections.Concurrent.BlockingCollection<string> _items = new System.Collections.Concurrent.BlockingCollection<string>();
-
-            public void Add(string item) { _items.Add(item); }
-
-            public string Take()
-            {
-                string item;
-                Assert.True(_items.TryTake(out item, 10000));
-                return item;
-            }
         }
     }
 }

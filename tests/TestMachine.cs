@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -37,6 +38,14 @@ namespace Syvilor.WebDocuScan.Tests
                 AddScanner(folder, id);
             Environment.SetEnvironmentVariable("CORESCANNER_DEVICES", folder);
             return folder;
+        }
+
+        /// <summary>Waits up to ten seconds for what another thread adds.</summary>
+        public static string Take(BlockingCollection<string> received)
+        {
+            string item;
+            Assert.True(received.TryTake(out item, 10000));
+            return item;
         }
 
         public static void AddScanner(string folder, int id)
