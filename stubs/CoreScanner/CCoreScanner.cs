@@ -38,6 +38,13 @@ namespace CoreScanner
             _watcher = new Timer(WatchFolder, null, 500, Timeout.Infinite);
         }
 
+        /// <summary>A closed driver raises no more events.</summary>
+        public void Close(int reserved, out int status)
+        {
+            _registeredEvents = 0;
+            status = 0;
+        }
+
         public void GetScanners(out short numberOfScanners, int[] scannerIdList, out string outXml, out int status)
         {
             var ids = Attached();

@@ -24,16 +24,19 @@ namespace Syvilor.WebDocuScan.InteropScanner.Services
         /// <summary>Two short high beeps.</summary>
         private const int BeepCode = 1;
 
-        public CCoreScanner Scanner { get; private set; }
+        internal CCoreScanner Scanner { get; private set; }
 
         /// <summary>
         /// Opens the driver for all scanner types and registers for the barcode (1), image (2),
-        /// video (4), PnP (16) and notification (32) events.
+        /// video (4), PnP (16) and notification (32) events. A driver object opened before is
+        /// closed first, so its events don't reach the earlier handler twice.
         /// </summary>
         public void Connect()
         {
-            var scanner = new CCoreScanner();
             int status;
+            if (Scanner != null)
+                Scanner.Close(0, out status);
+            var scanner = new CCoreScanner();
             scanner.Open(0, new short[] { 1 }, 1, out status);
             CheckStatus("Open", status);
             Scanner = scanner;
