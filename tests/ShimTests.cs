@@ -7,12 +7,11 @@ namespace Syvilor.WebDocuScan.Tests
 {
     public class ShimTests
     {
-        private readonly string _registry = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        private readonly string _registry = TestMachine.NewFolder();
 
         private string Folder(params string[] installers)
         {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
+            var folder = TestMachine.NewFolder();
             foreach (var name in installers)
             {
                 var path = Path.Combine(folder, name);

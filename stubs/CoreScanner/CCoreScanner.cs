@@ -168,14 +168,19 @@ namespace CoreScanner
         {
             int id;
             return Directory.GetFiles(_folder)
-                            .Where(f => PictureExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
+                            .Where(IsPicture)
                             .Select(f => int.TryParse(Path.GetFileNameWithoutExtension(f), out id) ? id : -1)
                             .Where(i => i >= 0).Distinct().OrderBy(i => i).ToList();
         }
 
         private string Picture(int scannerId)
         {
-            return Directory.GetFiles(_folder, scannerId + ".*").First(f => PictureExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()));
+            return Directory.GetFiles(_folder, scannerId + ".*").First(IsPicture);
+        }
+
+        private static bool IsPicture(string path)
+        {
+            return PictureExtensions.Contains(Path.GetExtension(path).ToLowerInvariant());
         }
 
         private static string EventXml(int scannerId, string argXml)

@@ -68,9 +68,9 @@ namespace Syvilor.WebDocuScan.InteropScanner.Services
 
         public void ToggleViewFinder(int scannerId, bool on)
         {
-            Execute(DeviceSetParameters, "<inArgs><scannerID>" + scannerId + "</scannerID><cmdArgs><arg-xml><attrib_list><attribute><id>" +
-                                         ViewfinderAttribute + "</id><datatype>B</datatype><value>" + (on ? 1 : 0) +
-                                         "</value></attribute></attrib_list></arg-xml></cmdArgs></inArgs>");
+            Execute(DeviceSetParameters, ScannerArgs(scannerId, "<cmdArgs><arg-xml><attrib_list><attribute><id>" + ViewfinderAttribute +
+                                                                "</id><datatype>B</datatype><value>" + (on ? 1 : 0) +
+                                                                "</value></attribute></attrib_list></arg-xml></cmdArgs>"));
         }
 
         public void BeginImageCapture(int scannerId)
