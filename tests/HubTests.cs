@@ -99,6 +99,23 @@ namespace Syvilor.WebDocuScan.Tests
         }
 
         [Fact]
+        public void AnswersCrossSiteRequestsOnlyFromTheListedPagesAndNoJsonp()
+        {
+            using (var client = new WebClient())
+            {
+                var negotiate = _server.Url + "signalr/negotiate?clientProtocol=2.1";
+                client.Headers["Origin"] = "http://page.example";
+                client.DownloadString(negotiate);
+                Assert.Equal("http://page.example", client.ResponseHeaders["Access-Control-Allow-Origin"]);
+                client.Headers["Origin"] = "http://other.example";
+                client.DownloadString(negotiate);
+                Assert.Null(client.ResponseHeaders["Access-Control-Allow-Origin"]);
+                var jsonp = Assert.Throws<WebException>(() => client.DownloadString(negotiate + "&callback=page"));
+                Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)jsonp.Response).StatusCode);
+            }
+        }
+
+        [Fact]
         public async Task RefusesEveryCallWhileTheDriverIsNotInstalled()
         {
             Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(TestMachine.DriverKey);

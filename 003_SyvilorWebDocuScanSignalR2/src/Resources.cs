@@ -1,7 +1,7 @@
 namespace Syvilor.WebDocuScan.SignalR2
 {
     /// <summary>
-    /// The service's names, and the keys of its port settings in App.config.
+    /// The service's names, and the keys of its settings in App.config.
     /// </summary>
     public static class Resources
     {
@@ -13,5 +13,7 @@ namespace Syvilor.WebDocuScan.SignalR2
         public const string CertificateSubjectName = Hostname;
         public const string PortNumberSettingName = "PortNumber";
         public const string SSLPortNumberSettingName = "SSLPortNumber";
+        /// <summary>The origins of the web pages that may use the hub, separated by spaces.</summary>
+        public const string AllowedOriginsSettingName = "AllowedOrigins";
     }
 }
