@@ -15,13 +15,12 @@ namespace Syvilor.WebDocuScan.Tests
             foreach (var name in installers)
             {
                 var path = Path.Combine(folder, name);
-                File.WriteAllText(path, "#!/bin/sh\nmkdir -p \"$MONO_REGISTRY_PATH/LocalMachine/software/motorola/motorola scanners/corescanner\"\nexit 7\n");
-                Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+                TestMachine.Script(path, "mkdir -p \"$MONO_REGISTRY_PATH/LocalMachine/software/motorola/motorola scanners/corescanner\"\nexit 7");
             }
             return folder;
         }
 
-        private string Run(string folder, bool checkWaitsForEnter = false)
+        private string Run(string folder)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Syvilor.WebDocuScan.InstallShield.Shim.exe");
             var info = new ProcessStartInfo("mono", "\"" + exe + "\"")
@@ -34,9 +33,8 @@ namespace Syvilor.WebDocuScan.Tests
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = _registry;
             using (var p = Process.Start(info))
             {
-                if (checkWaitsForEnter)
-                    Assert.False(p.WaitForExit(3000));
-                p.StandardInput.Close();
+                // As a setup program runs it: the input is redirected and nothing is typed.
+                Assert.True(p.WaitForExit(10000));
                 var output = p.StandardOutput.ReadToEnd().Trim();
                 p.WaitForExit();
                 // The exit status keeps only the low byte of the returned code.
@@ -58,7 +56,7 @@ namespace Syvilor.WebDocuScan.Tests
             Assert.Equal("-10004", Run(Folder("driver-x86.sh")));
             Assert.Equal("-10003", Run(Folder("driver-x64.sh", "driver-64bit.sh")));
             var folder = Folder("driver-x64.sh", "driver-x86.sh");
-            Assert.Equal("7", Run(folder, true));
+            Assert.Equal("7", Run(folder));
             Assert.Equal("0", Run(folder));
         }
     }

@@ -30,6 +30,12 @@ namespace Syvilor.WebDocuScan.Tests
             return folder;
         }
 
+        public static void Script(string path, string commands)
+        {
+            File.WriteAllText(path, "#!/bin/sh\n" + commands + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+        }
+
         /// <summary>Scanner n captures a picture of 100 + n by 50 + n pixels.</summary>
         public static string Scanners(params int[] ids)
         {

@@ -12,8 +12,10 @@ namespace Syvilor.WebDocuScan.InstallShield.Shim
         {
             int r = Install();
             Console.WriteLine(r);
-            // This waits for Enter before the exit code is returned.
-            Console.ReadLine();
+            // At a console this waits for Enter before the exit code is returned; a setup program
+            // that redirects the input gets the code at once.
+            if (!Console.IsInputRedirected)
+                Console.ReadLine();
             return r;
         }
 
@@ -45,14 +47,17 @@ namespace Syvilor.WebDocuScan.InstallShield.Shim
                     {
                         // This opens the 64-bit view explicitly so a 32-bit process is not
                         // redirected to WOW6432Node and misses an installed driver.
-                        var hklm64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                        subkey = hklm64.OpenSubKey(@"SOFTWARE\Motorola\Motorola Scanners\CoreScanner");
+                        using (var hklm64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                            subkey = hklm64.OpenSubKey(@"SOFTWARE\Motorola\Motorola Scanners\CoreScanner");
                         subfiles = files.Where(x => x.IndexOf("64bit", StringComparison.OrdinalIgnoreCase) >= 0 || x.IndexOf("x64", StringComparison.OrdinalIgnoreCase) >= 0).ToList();
                     }
                     // An existing key means the driver is already installed, so 0 is returned
                     // before any installer is looked for.
                     if (subkey != null)
+                    {
+                        subkey.Close();
                         return 0;
+                    }
                     // More than one matching installer is ambiguous, so none is run.
                     if (subfiles.Count() > 1)
                         return -10003;
