@@ -138,8 +138,12 @@ namespace Syvilor.WebDocuScan.SignalR2.Services
                 FileName = "netsh.exe",
                 Arguments = command
             };
-            var p = new Process { StartInfo = processInfo };
-            p.Start();
+            // Each command ends before the next starts, so a binding's delete can't land after its add.
+            using (var p = new Process { StartInfo = processInfo })
+            {
+                p.Start();
+                p.WaitForExit();
+            }
         }
 
     }
