@@ -99,12 +99,14 @@ namespace Syvilor.WebDocuScan.Tests
         }
 
         [Fact]
-        public void HoldsOneCaptureAtATimeUntilADetachOrItsImage()
+        public void HoldsOneCaptureAtATimeUntilADetachItsImageOrAFailedStart()
         {
             var folder = TestMachine.Scanners(1, 2);
             var service = Connected();
 
-            service.CaptureImage("first", 1, ImgFormat.PNG, false);
+            // A capture that can't start, on a scanner not attached, doesn't keep the slot.
+            Assert.Throws<InvalidOperationException>(() => service.CaptureImage("gone", 9, ImgFormat.PNG, false));
+            Assert.True(Started(() => service.CaptureImage("first", 1, ImgFormat.PNG, false)).Join(2000));
             Assert.True(Started(() => service.CaptureImage("first", 1, ImgFormat.PNG, false)).Join(2000));
             var second = Started(() => service.CaptureImage("second", 2, ImgFormat.PNG, false));
             Assert.False(second.Join(500));

@@ -8,8 +8,8 @@ namespace Syvilor.WebDocuScan.InteropScanner.Services
 
     /// <summary>
     /// Serialises captures: only one capture request is in flight at a time, and the slot is held
-    /// from CaptureImage until an image, a non-image-mode notification or a detach of the current
-    /// scanner releases it.
+    /// from CaptureImage until an image, a non-image-mode notification, a detach of the current
+    /// scanner or a failed start of the capture releases it.
     /// </summary>
     public class DocuScanService : IDocuScan
     {
@@ -178,8 +178,21 @@ namespace Syvilor.WebDocuScan.InteropScanner.Services
             this._curScannerId = scannerId;
             this._curGuid = guid;
             this._curImgFormat = imgFormat;
-            this._scannerAdapter.ToggleViewFinder(scannerId, useViewfinder);
-            this._scannerAdapter.BeginImageCapture(scannerId);
+            try
+            {
+                this._scannerAdapter.ToggleViewFinder(scannerId, useViewfinder);
+                this._scannerAdapter.BeginImageCapture(scannerId);
+            }
+            catch (Exception)
+            {
+                // A capture that fails to start ends here, so the slot is freed for the next one.
+                if (this._shouldRelease)
+                {
+                    this._shouldRelease = false;
+                    this._semaphore.Release();
+                }
+                throw;
+            }
         }
 
         public void ActivateScannerAim(int scannerId)
