@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using Syvilor.WebDocuScan.SignalR2;
 using Syvilor.WebDocuScan.SignalR2.Services;
 using Xunit;
@@ -30,15 +33,24 @@ namespace Syvilor.WebDocuScan.Tests
         [Fact]
         public void KeepsOneCertificateInTheMachineRootStoreUntilCleanup()
         {
-            // The netsh stand-in in stubs/ takes the SSL port bindings.
-            var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
-            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            var commands = Netsh();
             var manager = new CertificateManager();
             manager.CleanupAndInstallCertificate(Resources.CertificateSubjectName);
+            // The SSL binding is deleted and then added by the time the install returns.
+            Assert.Equal(new[] { "delete", "add" }, File.ReadAllLines(commands));
             manager.CleanupAndInstallCertificate(Resources.CertificateSubjectName);
             Assert.Single(RootCertificates());
             manager.CleanupCertificate();
             Assert.Empty(RootCertificates());
+        }
+
+        /// <summary>Puts on PATH a netsh that writes each binding command it runs to a file.</summary>
+        private static string Netsh()
+        {
+            var folder = TestMachine.NewFolder();
+            TestMachine.Script(Path.Combine(folder, "netsh.exe"), "echo \"$2\" >> \"$(dirname \"$0\")/commands\"");
+            Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            return Path.Combine(folder, "commands");
         }
 
         private static X509Certificate2Collection RootCertificates()
@@ -49,8 +61,8 @@ namespace Syvilor.WebDocuScan.Tests
             finally { store.Close(); }
         }
 
-        [Fact]
-        public void AddsTheHostEntryOnceKeepingOtherLinesAndRemovesIt()
+        /// <summary>Runs the action in a folder holding drivers/etc/hosts, which it is given.</summary>
+        private static void InHostsFolder(Action<string> action)
         {
             var folder = TestMachine.NewFolder();
             var hosts = Path.Combine(folder, "drivers", "etc", "hosts");
@@ -60,16 +72,72 @@ namespace Syvilor.WebDocuScan.Tests
             Directory.SetCurrentDirectory(folder);
             try
             {
+                action(hosts);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previous);
+            }
+        }
+
+        [Fact]
+        public void AddsTheHostEntryOnceKeepingOtherLinesAndRemovesIt()
+        {
+            InHostsFolder(hosts =>
+            {
                 var manager = new CertificateManager();
                 manager.AddHostnames();
                 manager.AddHostnames();
                 Assert.Equal(new[] { "# hosts", "127.0.0.1 localhost", "127.0.0.1 " + Resources.Hostname }, File.ReadAllLines(hosts));
                 manager.RemoveHostnames();
                 Assert.Equal(new[] { "# hosts", "127.0.0.1 localhost" }, File.ReadAllLines(hosts));
+            });
+        }
+
+        private class Service : WindowsService
+        {
+            public void Start() { OnStart(new string[0]); }
+            public void Stop() { OnStop(); }
+        }
+
+        [Fact]
+        public void ServesHttpsWhenTheHttpPortIsTakenAndStopsCleanly()
+        {
+            Netsh();
+            // The ports are those in the tests' App.config.
+            var taken = new TcpListener(IPAddress.Loopback, 18280);
+            taken.Start();
+            var previous = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                InHostsFolder(hosts =>
+                {
+                    var service = new Service();
+                    service.Start();
+                    var failure = "Server on http://" + Resources.Hostname + ":18280/ failed to start";
+                    Assert.True(SpinWait.SpinUntil(() => Listening(18281) && output.ToString().Contains(failure), 10000));
+                    service.Stop();
+                    Assert.False(Listening(18281));
+                });
             }
             finally
             {
-                Directory.SetCurrentDirectory(previous);
+                Console.SetOut(previous);
+                taken.Stop();
+            }
+        }
+
+        private static bool Listening(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port)) return true;
+            }
+            catch (SocketException)
+            {
+                return false;
             }
         }
     }

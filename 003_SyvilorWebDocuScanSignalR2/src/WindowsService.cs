@@ -44,11 +44,20 @@ namespace Syvilor.WebDocuScan.SignalR2
         {
             var parameters = (ServerStartupParameters) startupParameters;
             var signalRUrl = string.Format(parameters.URL, parameters.Protocol, parameters.Port);
-            if (parameters.Protocol == "http")
-                _signalR = WebApp.Start(signalRUrl);
-            else if (parameters.Protocol == "https")
-                _signalRSSL = WebApp.Start(signalRUrl);
-            Console.WriteLine("Server running on {0}", signalRUrl);
+            // A server that can't start, e.g. on a port in use, is reported and leaves the service
+            // and the other server running.
+            try
+            {
+                if (parameters.Protocol == "http")
+                    _signalR = WebApp.Start(signalRUrl);
+                else if (parameters.Protocol == "https")
+                    _signalRSSL = WebApp.Start(signalRUrl);
+                Console.WriteLine("Server running on {0}", signalRUrl);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Server on {0} failed to start: {1}", signalRUrl, e.GetBaseException().Message);
+            }
         }
 
         protected override void OnStop()
@@ -56,8 +65,8 @@ namespace Syvilor.WebDocuScan.SignalR2
             _certManager.RemoveHostnames();
             _certManager.CleanupCertificate();
             _certManager.UnregisterCertForSSL();
-            _signalR.Dispose();
-            _signalRSSL.Dispose();
+            if (_signalR != null) _signalR.Dispose();
+            if (_signalRSSL != null) _signalRSSL.Dispose();
         }
     }
 
