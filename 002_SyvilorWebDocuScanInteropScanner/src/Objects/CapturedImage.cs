@@ -43,6 +43,7 @@ namespace Syvilor.WebDocuScan.InteropScanner.Objects
             Height = img.Height; 
             MemoryStream streamImg = new MemoryStream();
             img.Save(streamImg, imageFormat);
+            img.Dispose();
             Base64Data = Convert.ToBase64String(streamImg.ToArray()); 
             // For a PNG the result begins "data:image/png;base64," followed by the Base64 text.
             DataURL = "data:image/" + extension + ";base64," + Base64Data;

@@ -13,11 +13,15 @@ namespace Syvilor.WebDocuScan.SignalR2.Services
     {
         private static readonly IDocuScan DocuScan = new DocuScanService();
         private static bool _wiredUp;
+        private static readonly object WiringLock = new object();
 
         public ScannerService()
         {
-            if (_wiredUp) return;
-            _wiredUp = true;
+            lock (WiringLock)
+            {
+                if (_wiredUp) return;
+                _wiredUp = true;
+            }
             DocuScan.OnImageCaptured += (guid, i, image) =>
                 Clients.Client(guid).OnImageCaptured(image);
                 DocuScan.OnViewfinderImageDataReceived += (guid, i, image) =>
