@@ -36,7 +36,6 @@ namespace Syvilor.WebDocuScan.Tests
                 // As a setup program runs it: the input is redirected and nothing is typed.
                 Assert.True(p.WaitForExit(10000));
                 var output = p.StandardOutput.ReadToEnd().Trim();
-                p.WaitForExit();
                 // The exit status keeps only the low byte of the returned code.
                 Assert.Equal(int.Parse(output) & 0xFF, p.ExitCode & 0xFF);
                 return output;
