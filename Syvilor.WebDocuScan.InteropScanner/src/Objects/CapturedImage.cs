@@ -3,9 +3,6 @@ using Syvilor.WebDocuScan.InteropScanner.Interfaces;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Drawing;
-
-
 
 namespace Syvilor.WebDocuScan.InteropScanner.Objects
 {
