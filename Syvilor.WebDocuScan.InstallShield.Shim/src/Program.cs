@@ -28,8 +28,7 @@ namespace Syvilor.WebDocuScan.InstallShield.Shim
                     if (environment == null)
                         return -10001;
 
-                    object obj = environment.GetValue("PROCESSOR_ARCHITECTURE");
-                    string architecture = obj as string;
+                    string architecture = environment.GetValue("PROCESSOR_ARCHITECTURE") as string;
                     if (architecture == null)
                         return -10002;
 
@@ -59,7 +58,7 @@ namespace Syvilor.WebDocuScan.InstallShield.Shim
                         return 0;
                     }
                     // More than one matching installer is ambiguous, so none is run.
-                    if (subfiles.Count() > 1)
+                    if (subfiles.Count > 1)
                         return -10003;
                     string file = subfiles.FirstOrDefault();
                     if (file == null)

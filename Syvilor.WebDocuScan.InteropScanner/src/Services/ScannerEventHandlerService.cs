@@ -43,8 +43,7 @@ namespace Syvilor.WebDocuScan.InteropScanner.Services
             Console.WriteLine("Scanner got video event size: " + size);
 
             var data = (Array)videoData;
-            var length = data.LongLength;
-            var image = new byte[length];
+            var image = new byte[data.LongLength];
             data.CopyTo(image, 0);
 
             var eventHandler = OnViewfinderImageDataReceived;
@@ -62,8 +61,7 @@ namespace Syvilor.WebDocuScan.InteropScanner.Services
             // The SafeArray arrives as a plain object; it is copied into a new byte array before
             // being handed on.
             var data = (Array)imageData;
-            var length = data.LongLength;
-            var image = new byte[length];
+            var image = new byte[data.LongLength];
             data.CopyTo(image, 0);
 
             var eventHandler = OnImageCaptured;
