@@ -92,22 +92,22 @@ namespace Syvilor.WebDocuScan.InteropScanner.Services
             }
         }
 
-        private void OnScannerConnectedHandler(int i)
+        private void OnScannerConnectedHandler(int scannerId)
         {
             var eventHandler = OnScannerConnected;
-            if (eventHandler != null) eventHandler(i);
+            if (eventHandler != null) eventHandler(scannerId);
         }
 
         /// <summary>
         /// A detach frees the capture slot only when it is the scanner being captured from and a
         /// capture is still pending.
         /// </summary>
-        private void OnScannerDisconnectedHandler(int i)
+        private void OnScannerDisconnectedHandler(int scannerId)
         {
             var eventHandler = OnScannerDisconnected;
-            if (eventHandler != null) eventHandler(i);
+            if (eventHandler != null) eventHandler(scannerId);
 
-            if (i == this._curScannerId && this._shouldRelease)
+            if (scannerId == this._curScannerId && this._shouldRelease)
             {
                 this._shouldRelease = false;
                 this._semaphore.Release();

@@ -19,10 +19,10 @@ namespace Syvilor.WebDocuScan.SignalR2.Services
             Console.WriteLine("Removing {0} Certificates", certificates.Count);
             machineRoot.RemoveRange(certificates);
             Console.WriteLine("Installing and Registering Certificate");
-            var x = CreateSelfSignedCertificate(certName);
-            machineRoot.Add(x);
-            RegisterCertForSSL(x.Thumbprint);
-            _certificate = x;
+            var certificate = CreateSelfSignedCertificate(certName);
+            machineRoot.Add(certificate);
+            RegisterCertForSSL(certificate.Thumbprint);
+            _certificate = certificate;
             machineRoot.Close();
         }
 
