@@ -24,7 +24,7 @@ namespace Syvilor.WebDocuScan.SignalR2.Services
             }
             DocuScan.OnImageCaptured += (guid, i, image) =>
                 Clients.Client(guid).OnImageCaptured(image);
-                DocuScan.OnViewfinderImageDataReceived += (guid, i, image) =>
+            DocuScan.OnViewfinderImageDataReceived += (guid, i, image) =>
                 Clients.Client(guid).OnViewfinderImageData(image);
 
             DocuScan.OnScannerConnected += i => Clients.All.OnScannerListChanged();
